@@ -148,7 +148,7 @@ namespace BaseRegLicense.Tests
         public void KeyStoreGivesTheSameKeyForTheSameNameAndRefusesABlankOne()
         {
             string folder = Given.NewFolder();
-            string store = "BaseRegLicense.Tests." + Guid.NewGuid().ToString("N");
+            string store = "BaseRegLicense.Tests";
             DemoLicenseGenerator writer = new DemoLicenseGenerator("", "", "", enmRegHive.CurrentUser);
             writer.LicensePath = Path.Combine(folder, "stored.lic");
             writer.SetKeyFromStore(store);
