@@ -4,7 +4,6 @@
 // Win32_LogicalDisk "C:" from the root file system. Mono loads it from the program's folder; on
 // Windows the framework's own System.Management is used.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.NetworkInformation;
@@ -51,7 +50,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection
     {
         private readonly List<ManagementObject> objects;
 
@@ -65,12 +64,7 @@ namespace System.Management
             return new ManagementObjectEnumerator(this.objects.GetEnumerator());
         }
 
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return this.GetEnumerator();
-        }
-
-        public class ManagementObjectEnumerator : IEnumerator, IDisposable
+        public class ManagementObjectEnumerator : IDisposable
         {
             private List<ManagementObject>.Enumerator inner;
 
@@ -87,22 +81,9 @@ namespace System.Management
                 }
             }
 
-            object IEnumerator.Current
-            {
-                get
-                {
-                    return this.Current;
-                }
-            }
-
             public bool MoveNext()
             {
                 return this.inner.MoveNext();
-            }
-
-            public void Reset()
-            {
-                throw new NotSupportedException();
             }
 
             public void Dispose()
