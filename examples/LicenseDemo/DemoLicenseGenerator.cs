@@ -103,14 +103,14 @@ namespace LicenseDemo
         }
 
         /// <summary>
-        /// True only for a licence file that decrypts, parses, names this machine and has not
-        /// expired.
+        /// True only for a licence file that decrypts, names this machine and has not expired; Parse
+        /// reads its data and password check from the file, else the data parsed before counts.
         /// </summary>
         public override bool LicenseValid(string password, bool Parse = true)
         {
             try
             {
-                this.GetLicenseFromFileDecrypted(password, true);
+                this.GetLicenseFromFileDecrypted(password, Parse);
                 return (this.machineID == this.GetDriveID("C")) && (this.Expires >= DateTime.Today);
             }
             catch (Exception)
