@@ -98,7 +98,7 @@ namespace PelnoNix.BaseRegLicense
 
         public LicenseGenerator(IContainer Container) : this()
         {
-            Container.Add((IComponent) this);
+            Container.Add(this);
         }
 
         /// <summary>
@@ -145,18 +145,16 @@ namespace PelnoNix.BaseRegLicense
             }
             else
             {
-                string plain = "";
+                string encrypted = "";
                 try
                 {
                     // Path.GetDirectoryName returns null for a root path, and DirectoryInfo then
                     // throws; that lands in the catch and is reported as a returned error string.
-                    DirectoryInfo archive = new DirectoryInfo(Path.GetDirectoryName(this.LicensePath));
-                    archive.Create();
+                    new DirectoryInfo(Path.GetDirectoryName(this.LicensePath)).Create();
                 }
-                catch (Exception exception1)
+                catch (Exception exception)
                 {
-                    ProjectData.SetProjectError(exception1);
-                    Exception exception = exception1;
+                    ProjectData.SetProjectError(exception);
                     str = "Error (Generate Request File (d.Create())): " + exception.Message;
                     ProjectData.ClearProjectError();
                     return str;
@@ -167,44 +165,34 @@ namespace PelnoNix.BaseRegLicense
                     // otherwise the caller's text is encrypted as given.
                     if (Operators.CompareString(data, "", false) == 0)
                     {
-                        plain = this.crypt.Encrypt64(this.GenerateLicense());
+                        encrypted = this.crypt.Encrypt64(this.GenerateLicense());
                     }
                     else
                     {
-                        plain = this.crypt.Encrypt64(data);
+                        encrypted = this.crypt.Encrypt64(data);
                     }
-                    string obj = "USERPROFILE";
-                    string error = ""; 
+                    string error = "";
                     // When USERPROFILE contains "Users" past its first character, the file is
                     // written under Users\Public instead of ProgramData, matching the read path in
                     // GetLicenseFromFile.
-                    if (FilesAndDir.GetEnvironmentInfo(obj, ref error).IndexOf("Users") > 0)
+                    if (FilesAndDir.GetEnvironmentInfo("USERPROFILE", ref error).IndexOf("Users") > 0)
                     {
-                        string path = this.LicensePath.Replace("ProgramData", "Users\\Public");
-                        string content = plain;
-                        Encoding encoding = Encoding.Unicode;
-                        bool b = false;
                         error = "";
                         // The error text set by WriteEncodedFile is not examined, so a failed
                         // write still returns the encrypted text as if it succeeded.
-                        FilesAndDir.WriteEncodedFile(path, content, encoding, b, ref error);
+                        FilesAndDir.WriteEncodedFile(this.LicensePath.Replace("ProgramData", "Users\\Public"), encrypted, Encoding.Unicode, false, ref error);
                     }
                     else
                     {
-                        string s_path= this.LicensePath;
-                        string s_content = plain;
-                        Encoding encoding = Encoding.Unicode;
-                        bool b = false;
                         error = "";
-                        FilesAndDir.WriteEncodedFile(s_path, s_content, encoding, b, ref error);
+                        FilesAndDir.WriteEncodedFile(this.LicensePath, encrypted, Encoding.Unicode, false, ref error);
                     }
-                    str = plain;
+                    str = encrypted;
                 }
-                catch (Exception exception3)
+                catch (Exception exception)
                 {
-                    ProjectData.SetProjectError(exception3);
-                    Exception exception2 = exception3;
-                    str = "Error in (Generate License/Request File) : " + exception2.Message;
+                    ProjectData.SetProjectError(exception);
+                    str = "Error in (Generate License/Request File) : " + exception.Message;
                     ProjectData.ClearProjectError();
                 }
             }
