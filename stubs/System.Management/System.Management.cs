@@ -31,15 +31,14 @@ namespace System.Management
 
         /// <summary>
         /// True when the WHERE condition "Name = Value" (the value quoted or not) holds for this
-        /// object, or when there is no condition.
+        /// object.
         /// </summary>
         internal bool Matches(string Condition)
         {
             Match condition = Regex.Match(Condition, @"^\s*(\w+)\s*=\s*'?([^']*?)'?\s*$");
             object value;
-            return Condition.Trim().Length == 0
-                || (condition.Success && this.properties.TryGetValue(condition.Groups[1].Value, out value)
-                    && string.Equals(Convert.ToString(value), condition.Groups[2].Value, StringComparison.OrdinalIgnoreCase));
+            return condition.Success && this.properties.TryGetValue(condition.Groups[1].Value, out value)
+                && string.Equals(Convert.ToString(value), condition.Groups[2].Value, StringComparison.OrdinalIgnoreCase);
         }
     }
 
@@ -105,12 +104,12 @@ namespace System.Management
         private static extern int statfs(string path, byte[] buf);
 
         /// <summary>
-        /// The objects of the queried class that meet its WHERE condition; a class this stand-in
-        /// does not know gives an empty collection.
+        /// The objects of the queried class that meet its WHERE condition (WMI's two queries both
+        /// have one); a class this stand-in does not know gives an empty collection.
         /// </summary>
         public ManagementObjectCollection Get()
         {
-            Match query = Regex.Match(this.query, @"\bFROM\s+(\w+)(?:\s+WHERE\s+(.*))?$", RegexOptions.IgnoreCase);
+            Match query = Regex.Match(this.query, @"\bFROM\s+(\w+)\s+WHERE\s+(.*)$", RegexOptions.IgnoreCase);
             List<ManagementObject> objects = new List<ManagementObject>();
             string className = query.Groups[1].Value;
             if (string.Equals(className, "Win32_NetworkAdapterConfiguration", StringComparison.OrdinalIgnoreCase))
